@@ -93,7 +93,7 @@ namespace SqlBuilder.Forms
         {
             // Every radio's CheckedChanged lands here, including the one being unchecked, so state
             // is reset first and rebuilt from whichever button is now checked.
-            me_ObjType= Controls.ListViewEx.eType.Invalid;
+            me_ObjType= SqlBuilder.Controls.ListViewEx.eType.Invalid;
             this.cmbObjName.Enabled=false;
             this.txtComment.Enabled=false;
             this.cmbObjName.Items.Clear();
@@ -101,18 +101,18 @@ namespace SqlBuilder.Forms
             this.lblName.Text= "Name:";
             if( radioFile.Checked )
             {
-                me_ObjType= Controls.ListViewEx.eType.SQL;
+                me_ObjType= SqlBuilder.Controls.ListViewEx.eType.SQL;
                 this.txtComment.Text= "";
                 this.cmbObjName.Visible=false;
                 this.txtFileName.Visible=true;
                 this.txtFileName.Focus();
                 return;
             }
-            if( radioFunction.Checked ) { me_ObjType= Controls.ListViewEx.eType.FUNCTION; }
-            if( radioView.Checked ) { me_ObjType= Controls.ListViewEx.eType.VIEW; }
-            if( radioTrigger.Checked ) { me_ObjType= Controls.ListViewEx.eType.TRIGGER; }
-            if( radioProcedure.Checked ) { me_ObjType= Controls.ListViewEx.eType.PROCEDURE; }
-            if( radioTable.Checked ) { me_ObjType= Controls.ListViewEx.eType.TABLE; }
+            if( radioFunction.Checked ) { me_ObjType= SqlBuilder.Controls.ListViewEx.eType.FUNCTION; }
+            if( radioView.Checked ) { me_ObjType= SqlBuilder.Controls.ListViewEx.eType.VIEW; }
+            if( radioTrigger.Checked ) { me_ObjType= SqlBuilder.Controls.ListViewEx.eType.TRIGGER; }
+            if( radioProcedure.Checked ) { me_ObjType= SqlBuilder.Controls.ListViewEx.eType.PROCEDURE; }
+            if( radioTable.Checked ) { me_ObjType= SqlBuilder.Controls.ListViewEx.eType.TABLE; }
             this.txtFileName.Visible=false;
             this.cmbObjName.Visible=true;
 
@@ -182,19 +182,19 @@ namespace SqlBuilder.Forms
 
                     switch( me_ObjType )
                     {
-                        case Controls.ListViewEx.eType.FUNCTION:
+                        case SqlBuilder.Controls.ListViewEx.eType.FUNCTION:
                             ms_CreateCode= string.Format("CREATE FUNCTION {0} (@Param as int)\r\nRETURNS int\r\nAS\r\nBEGIN\r\nRETURN 0\r\nEND\r\n", s_Obj);
                             break;
-                        case Controls.ListViewEx.eType.VIEW:
+                        case SqlBuilder.Controls.ListViewEx.eType.VIEW:
                             ms_CreateCode= string.Format("CREATE VIEW {0}\r\nAS\r\nSELECT * from Table\r\n", s_Obj);
                             break;
-                        case Controls.ListViewEx.eType.PROCEDURE:
+                        case SqlBuilder.Controls.ListViewEx.eType.PROCEDURE:
                             ms_CreateCode= string.Format("CREATE PROCEDURE {0} AS\r\nSELECT * from Table\r\n", s_Obj);
                             break;
-                        case Controls.ListViewEx.eType.TRIGGER:
+                        case SqlBuilder.Controls.ListViewEx.eType.TRIGGER:
                             ms_CreateCode= string.Format("CREATE TRIGGER {0} ON Table\r\nFOR UPDATE,INSERT\r\nAS\r\n", s_Obj);
                             break;
-                        case Controls.ListViewEx.eType.TABLE:
+                        case SqlBuilder.Controls.ListViewEx.eType.TABLE:
                             // Only the table script guards against an existing object and ends
                             // with GO; the others are bare starter bodies the developer must
                             // complete.

@@ -19,7 +19,7 @@ namespace SqlBuilder.Forms
     /// <summary>
     /// Displaying SQL data in a DataGrid and in an Excel/HTML file
     /// </summary>
-    public class frmQuery : SqlBuilder.frmBaseForm
+    public class frmQuery : SqlBuilder.Forms.frmBaseForm
     {
         private Parser mi_Query;
         private DataSet mi_DataSet;

@@ -1,0 +1,103 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace SqlBuilder
+{
+	/// <summary>
+	/// The program's message box: errors, information, warnings and questions.
+	/// </summary>
+	public class frmMsgBox : Form
+	{
+		private Label lblText;
+		private FlowLayoutPanel panelButtons;
+
+		private frmMsgBox(string s_Title, string s_Text, Color c_Color, params DialogResult[] e_Buttons)
+		{
+			Text = " " + s_Title;
+			FormBorderStyle = FormBorderStyle.FixedDialog;
+			MaximizeBox = false;
+			MinimizeBox = false;
+			ShowInTaskbar = false;
+			StartPosition = FormStartPosition.CenterParent;
+			AutoSize = true;
+			AutoSizeMode = AutoSizeMode.GrowAndShrink;
+			Padding = new Padding(10);
+
+			lblText = new Label();
+			lblText.AutoSize = true;
+			lblText.MaximumSize = new Size(600, 0);
+			lblText.ForeColor = c_Color;
+			lblText.Text = s_Text;
+			lblText.Dock = DockStyle.Top;
+			lblText.Padding = new Padding(0, 0, 0, 12);
+
+			panelButtons = new FlowLayoutPanel();
+			panelButtons.AutoSize = true;
+			panelButtons.Dock = DockStyle.Bottom;
+			panelButtons.FlowDirection = FlowDirection.RightToLeft;
+			for (int i = e_Buttons.Length - 1; i >= 0; i--)
+			{
+				Button btn = new Button();
+				btn.Text = e_Buttons[i].ToString();
+				btn.DialogResult = e_Buttons[i];
+				panelButtons.Controls.Add(btn);
+				if (i == 0)
+					AcceptButton = btn;
+				if (e_Buttons[i] == DialogResult.Cancel || e_Buttons[i] == DialogResult.No || e_Buttons.Length == 1)
+					CancelButton = btn;
+			}
+			Controls.Add(panelButtons);
+			Controls.Add(lblText);
+		}
+
+		private static DialogResult Show(IWin32Window owner, string s_Title, string s_Text, Color c_Color, params DialogResult[] e_Buttons)
+		{
+			using (frmMsgBox f = new frmMsgBox(s_Title, s_Text, c_Color, e_Buttons))
+			{
+				if (owner == null)
+					f.StartPosition = FormStartPosition.CenterScreen;
+				DialogResult e_Result = f.ShowDialog(owner);
+				return e_Result == DialogResult.None ? e_Buttons[e_Buttons.Length - 1] : e_Result;
+			}
+		}
+
+		public static void Err(IWin32Window owner, string s_Text)
+		{
+			Show(owner, "Error", s_Text, Color.DarkRed, DialogResult.OK);
+		}
+
+		public static void Info(IWin32Window owner, string s_Text)
+		{
+			Show(owner, "Information", s_Text, SystemColors.ControlText, DialogResult.OK);
+		}
+
+		public static void Warn(IWin32Window owner, string s_Text)
+		{
+			Show(owner, "Warning", s_Text, Color.DarkOrange, DialogResult.OK);
+		}
+
+		public static void Alarm(IWin32Window owner, string s_Text)
+		{
+			Show(owner, "Alarm", s_Text, Color.Red, DialogResult.OK);
+		}
+
+		public static bool Ask(IWin32Window owner, string s_Text)
+		{
+			return Show(owner, "Question", s_Text, SystemColors.ControlText, DialogResult.Yes, DialogResult.No) == DialogResult.Yes;
+		}
+
+		public static bool AskAlarm(IWin32Window owner, string s_Text)
+		{
+			return Show(owner, "Alarm", s_Text, Color.Red, DialogResult.Yes, DialogResult.No) == DialogResult.Yes;
+		}
+
+		/// <summary>
+		/// Yes, No or Cancel.
+		/// </summary>
+		public static DialogResult Ask3(IWin32Window owner, string s_Text)
+		{
+			return Show(owner, "Question", s_Text, SystemColors.ControlText, DialogResult.Yes, DialogResult.No, DialogResult.Cancel);
+		}
+	}
+}
