@@ -159,9 +159,9 @@ namespace SqlBuilder
 		public DataTable FindSysObjects(string s_Text)
 		{
 			return Query("SELECT o.name, o.type FROM sys.objects o LEFT JOIN sys.sql_modules m ON m.object_id = o.object_id " +
-				"WHERE o.type IN ('P','FN','IF','TF','V','TR','U') AND (o.name LIKE @find OR m.definition LIKE @find " +
-				"OR EXISTS (SELECT * FROM sys.columns c WHERE c.object_id = o.object_id AND c.name LIKE @find)) ORDER BY o.type, o.name",
-				"@find", "%" + s_Text.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%");
+				"WHERE o.type IN ('P','FN','IF','TF','V','TR','U') AND (o.name LIKE @find ESCAPE '\\' OR m.definition LIKE @find ESCAPE '\\' " +
+				"OR EXISTS (SELECT * FROM sys.columns c WHERE c.object_id = o.object_id AND c.name LIKE @find ESCAPE '\\')) ORDER BY o.type, o.name",
+				"@find", "%" + s_Text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[") + "%");
 		}
 
 		/// <summary>
