@@ -27,7 +27,8 @@ namespace SqlBuilder.Controls
 			public void SetNewText()
 			{
 				string s_Text = mi_Box.Text;
-				if (ms32_Pos >= 0 && (string) mi_Texts[ms32_Pos] == s_Text)
+				// the blank that saving appends makes no state of its own
+				if (ms32_Pos >= 0 && ((string) mi_Texts[ms32_Pos]).TrimEnd() == s_Text.TrimEnd())
 					return;
 				int s32_Next = ms32_Pos + 1;
 				mi_Texts.RemoveRange(s32_Next, mi_Texts.Count - s32_Next);
@@ -76,7 +77,7 @@ namespace SqlBuilder.Controls
 		protected virtual void SetUndoText(string s_Text, int s32_Caret)
 		{
 			Text = s_Text;
-			SelectionStart = Math.Min(s32_Caret, TextLength);
+			SelectionStart = Math.Min(s32_Caret, Text.Length);
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e)

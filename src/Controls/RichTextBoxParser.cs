@@ -49,7 +49,7 @@ namespace SqlBuilder.Controls
 			}
 			set
 			{
-				if (!IsHandleCreated || TextLength == 0)
+				if (!IsHandleCreated || Text.Length == 0)
 					return;
 				int s32_Start = SelectionStart;
 				int s32_Length = SelectionLength;
@@ -57,7 +57,7 @@ namespace SqlBuilder.Controls
 				if (s32_Char < 0)
 					return;
 				// to the end first, so that the line comes to the top
-				Select(TextLength, 0);
+				Select(Text.Length, 0);
 				ScrollToCaret();
 				Select(s32_Char, 0);
 				ScrollToCaret();
@@ -106,7 +106,7 @@ namespace SqlBuilder.Controls
 			{
 				mb_Internal = false;
 			}
-			Select(Math.Min(s32_SelStart, TextLength), s32_SelLength);
+			Select(Math.Min(s32_SelStart, Text.Length), s32_SelLength);
 			FirstVisibleLine = s32_First;
 		}
 
@@ -220,7 +220,7 @@ namespace SqlBuilder.Controls
 			}
 			int s32_Pos;
 			if (b_Forward)
-				s32_Pos = Text.IndexOf(ms_Find, Math.Min(TextLength, SelectionStart + SelectionLength), StringComparison.OrdinalIgnoreCase);
+				s32_Pos = Text.IndexOf(ms_Find, Math.Min(Text.Length, SelectionStart + SelectionLength), StringComparison.OrdinalIgnoreCase);
 			else
 				s32_Pos = SelectionStart == 0 ? -1 : Text.LastIndexOf(ms_Find, SelectionStart - 1, StringComparison.OrdinalIgnoreCase);
 			if (s32_Pos < 0)
