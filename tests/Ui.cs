@@ -55,7 +55,7 @@ namespace SqlBuilder.Tests
         }
 
         /// <summary>The next dialogs get these answers: a DialogResult for a message box, a
-        /// string for an input box or the folder dialog.</summary>
+        /// string for an input box or the folder dialog, an Action&lt;Form&gt; for a dialog of the program.</summary>
         public static void Answer(params object[] answers)
         {
             lock (Answers) foreach (object a in answers) Answers.Enqueue(a);
@@ -78,6 +78,15 @@ namespace SqlBuilder.Tests
                     object a = Next() ?? DialogResult.OK;
                     f.DialogResult = a is DialogResult r ? r : DialogResult.OK;
                 }
+                else if (Peek() is Action<Form> act)
+                {
+                    // another dialog of the program: once it is loaded, the test works it
+                    if (!Seen.ContainsKey(f)) Seen[f] = DateTime.Now;
+                    if (DateTime.Now - Seen[f] < TimeSpan.FromMilliseconds(400) || Seen[f] == DateTime.MinValue) continue;
+                    Seen[f] = DateTime.MinValue;
+                    Next();
+                    f.BeginInvoke(act, f);
+                }
                 else if (f.GetType().FullName.Contains("DialogForm"))
                 {
                     // the folder dialog: its selection goes to the dialog, then OK
@@ -95,6 +104,13 @@ namespace SqlBuilder.Tests
                     f.DialogResult = DialogResult.OK;
                 }
             }
+        }
+
+        static readonly Dictionary<Form, DateTime> Seen = new Dictionary<Form, DateTime>();
+
+        static object Peek()
+        {
+            lock (Answers) return Answers.Count > 0 ? Answers.Peek() : null;
         }
 
         static object Next()

@@ -381,6 +381,8 @@ namespace SqlBuilder
 		{
 			try
 			{
+				// the folder of a new database comes with its first file
+				Directory.CreateDirectory(s_Path.Substring(0, Math.Max(s_Path.LastIndexOf('\\'), s_Path.LastIndexOf('/')) + 1));
 				File.WriteAllText(s_Path, s_Text, i_Encoding);
 				return true;
 			}

@@ -1,0 +1,207 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using SqlBuilder.Controls;
+using SqlBuilder.Forms;
+using Xunit;
+
+namespace SqlBuilder.Tests
+{
+    /// <summary>The jobs that talk to the server, on the SQL Server stand-in at localhost (sa / sa).</summary>
+    public class ServerTests
+    {
+        /// <summary>A new database with the table Person (ID identity, Name primary key) of two rows and the procedure GetAll.</summary>
+        public static string NewDatabase()
+        {
+            string db = "Db" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.NotNull(new SQL(null, "localhost", "master", "sa", "sa").ExecuteSQL("CREATE DATABASE " + db, -1));
+            Assert.NotNull(new SQL(null, "localhost", db, "sa", "sa").ExecuteSQL(
+                "CREATE TABLE Person (ID int IDENTITY(1,1) NOT NULL, Name varchar(30) PRIMARY KEY NOT NULL, Active bit NULL)\r\n" +
+                "INSERT INTO Person (Name, Active) VALUES ('Ann', 1)\r\nINSERT INTO Person (Name) VALUES ('Bob')\r\nGO\r\n" +
+                "CREATE PROCEDURE GetAll AS\r\nSELECT * FROM Person\r\n", -1));
+            return db;
+        }
+
+        /// <summary>The main window on a new working directory, connected to the stand-in.</summary>
+        public static frmMain Start(string dir)
+        {
+            Ui.ResetRegistry();
+            frmMain f = StartTests.Start(dir);
+            Ui.Get<TextBox>(f, "txtServer").Text = "localhost";
+            return f;
+        }
+
+        /// <summary>Puts a file into the list as Add does, and selects it.</summary>
+        public static void AddFile(frmMain f, string relPath, string text) => f.AddSysObjectToList(relPath, null, text);
+
+        static void Key(frmMain f, Keys k) => Ui.Call(f, "OnRtfBoxKeyDown", Ui.Get(f, "rtfBox"), new KeyEventArgs(k));
+
+        [Fact]
+        public void AddListsTheServersObjectsAndAddsThem()
+        {
+            string db = NewDatabase();
+            Ui.Run(() =>
+            {
+                var f = Start(Ui.NewDir());
+                string items = null;
+                Ui.Answer((Action<Form>)(d =>
+                {
+                    var cmbDb = Ui.Get<ComboBox>(d, "cmbDatabase");
+                    Assert.Contains("master", cmbDb.Items.Cast<string>());
+                    cmbDb.SelectedItem = db;
+                    Ui.Get<RadioButton>(d, "radioProcedure").Checked = true;
+                    items = Ui.Get<Label>(d, "lblName").Text;
+                    Ui.Get<ComboBox>(d, "cmbObjName").Text = "GetAll";
+                    Ui.Get<TextBox>(d, "txtComment").Text = "all persons";
+                    Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
+                }));
+                Ui.Call(f, "OnToolbarAddFileList");
+                Assert.Equal("Name:  1 Items", items);
+                Assert.Equal("all persons ", File.ReadAllText(Path.Combine(frmMain.WorkDir, "Scripts", db, "GetAll.proc")));
+                var rtf = Ui.Get<RichTextBoxParser>(f, "rtfBox");
+                Assert.StartsWith("CREATE PROCEDURE GetAll AS", rtf.Text);
+                Assert.Equal("Comment:", Ui.Get<Label>(f, "lblComment").Text);
+                Assert.Equal("all persons", Ui.Get<TextBox>(f, "txtComment").Text);
+
+                // a new name asks, then shows the template that CTRL+E creates
+                Ui.Answer((Action<Form>)(d =>
+                {
+                    Ui.Get<RadioButton>(d, "radioTable").Checked = true;
+                    Ui.Get<ComboBox>(d, "cmbObjName").Text = "Orders";
+                    Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
+                }), DialogResult.Yes, DialogResult.OK);
+                Ui.Messages.Clear();
+                Ui.Call(f, "OnToolbarAddFileList");
+                Assert.Contains("Do you want to create a new table 'Orders'?", Ui.Messages[0]);
+                Assert.Contains("You must hit CTRL + E to create it!", Ui.Messages[1]);
+                Assert.StartsWith("IF object_id('Orders') IS NULL", rtf.Text);
+                Key(f, Keys.Control | Keys.E);
+                Assert.Equal(true, new SQL(null, "localhost", db, "sa", "sa").SysObjectExists("Orders"));
+
+                Ui.Answer((Action<Form>)(d =>
+                {
+                    Ui.Get<RadioButton>(d, "radioFile").Checked = true;
+                    Ui.Get<TextBox>(d, "txtFileName").Text = "query.sql";
+                    Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
+                }));
+                Ui.Call(f, "OnToolbarAddFileList");
+                Assert.Equal("query.sql", Ui.Get<ListViewEx>(f, "listFiles").SelectedItem.s_FileName);
+                f.Dispose();
+            });
+        }
+
+        [Fact]
+        public void CtrlEExecutesFilesAndShowsResultsAndErrors()
+        {
+            string db = NewDatabase();
+            Ui.Run(() =>
+            {
+                var f = Start(Ui.NewDir());
+                var rtf = Ui.Get<RichTextBoxParser>(f, "rtfBox");
+                AddFile(f, db + "\\count.sql", "-- count\r\nSELECT COUNT(*) FROM Person");
+                Key(f, Keys.Control | Keys.E);
+                Assert.Equal("2", Ui.Get<TextBox>(f, "txtComment").Text);
+                Assert.Matches(@"^Executed successfully\.    \(Time: \d+\.\d{3} seconds\)$", Ui.Get<Label>(f, "lblStatus").Text);
+
+                Key(f, Keys.Control | Keys.B);
+                Assert.Equal("2", Ui.Get<TextBox>(f, "txtComment").Text);
+
+                rtf.Text = "SELECT 1\r\nGO\r\nSELECT Name FROM Person\r\nSELECT * FROM Nobody";
+                Ui.Messages.Clear();
+                Key(f, Keys.Control | Keys.E);
+                Assert.Contains("Error in line 4:\nInvalid object name 'Nobody'.", Ui.Messages.Single());
+                Assert.Contains("SELECT * FROM Nobody", File.ReadAllText(Path.Combine(frmMain.WorkDir, "Scripts", db, "count.sql")));
+
+                // only the selection runs; its rows open the result window
+                rtf.Select(rtf.Text.IndexOf("SELECT Name"), "SELECT Name FROM Person".Length);
+                Key(f, Keys.Control | Keys.E);
+                var query = Ui.Get<frmQuery>(f, "mi_QueryWnd");
+                Assert.Equal(2, Ui.Get<DataSet>(query, "mi_DataSet").Tables[0].Rows.Count);
+                query.Close();
+
+                string newDb = "New" + db;
+                AddFile(f, "master\\create.sql", "CREATE DATABASE " + newDb);
+                Key(f, Keys.Control | Keys.E);
+                Assert.Contains(newDb, new SQL(null, "localhost", null, "sa", "sa").ListAllDataBases());
+                f.Dispose();
+            });
+        }
+
+        [Fact]
+        public void CtrlEStoresServerObjects()
+        {
+            string db = NewDatabase();
+            Ui.Run(() =>
+            {
+                var f = Start(Ui.NewDir());
+                var rtf = Ui.Get<RichTextBoxParser>(f, "rtfBox");
+                var sql = new SQL(null, "localhost", db, "sa", "sa");
+                f.AddSysObjectToList(db + "\\Adults.view", "CREATE VIEW Adults\r\nAS\r\nSELECT Name FROM Person\r\n", "");
+                Key(f, Keys.Control | Keys.E);
+                Assert.Equal("The view was stored successfully.", Ui.Get<Label>(f, "lblStatus").Text);
+                Assert.Equal(2, sql.ExecuteSQL("SELECT * FROM Adults", -1).Tables[0].Rows.Count);
+
+                rtf.Text = "CREATE VIEW Adults\r\nAS\r\nSELECT Name FROM Person WHERE Name = 'Ann'\r\n";
+                Key(f, Keys.Control | Keys.E);
+                Assert.Single(sql.ExecuteSQL("SELECT * FROM Adults", -1).Tables[0].Rows);
+                Assert.Contains("WHERE Name = 'Ann'", sql.ReadSysObject("Adults", ListViewEx.eType.VIEW));
+
+                rtf.Text = "CREATE VIEW Other AS SELECT 1";
+                Ui.Messages.Clear();
+                Key(f, Keys.Control | Keys.E);
+                Assert.Contains("The SQL command must start with:\nCREATE VIEW Adults", Ui.Messages.Single());
+
+                // leaving a modified object asks whether to execute it
+                rtf.Text = "CREATE VIEW Adults AS SELECT Name FROM Person WHERE Name = 'Bob'";
+                Ui.Messages.Clear();
+                Ui.Answer(DialogResult.Yes);
+                AddFile(f, db + "\\x.sql", "SELECT 1");
+                Assert.Contains("Do you want to execute your modifications on the server?", Ui.Messages.Single());
+                Assert.Equal("Bob", sql.ExecuteSQL("SELECT * FROM Adults", -1).Tables[0].Rows[0][0]);
+                f.Dispose();
+            });
+        }
+
+        [Fact]
+        public void DeleteRemovesFilesAndDropsObjects()
+        {
+            string db = NewDatabase();
+            Ui.Run(() =>
+            {
+                var f = Start(Ui.NewDir());
+                var list = Ui.Get<ListViewEx>(f, "listFiles");
+                AddFile(f, db + "\\x.sql", "SELECT 1");
+                Ui.Answer(DialogResult.Yes);
+                Ui.Call(f, "OnToolbarDelFileList");
+                Assert.False(File.Exists(Path.Combine(frmMain.WorkDir, "Scripts", db, "x.sql")));
+                Assert.Empty(list.Items);
+
+                f.AddSysObjectToList(db + "\\GetAll.proc", null, "");
+                Ui.Messages.Clear();
+                Ui.Answer(DialogResult.Yes, DialogResult.Yes, DialogResult.OK);
+                Ui.Call(f, "OnToolbarDelFileList");
+                Assert.Contains("moved to the recycle bin as \"GetAll.proc.deleted.sql\"", Ui.Messages[2]);
+                Assert.Equal(false, new SQL(null, "localhost", db, "sa", "sa").SysObjectExists("GetAll"));
+                Assert.Empty(list.Items);
+                f.Dispose();
+            });
+        }
+
+        [Fact]
+        public void AWrongPasswordOrNoServerShowsTheError()
+        {
+            Ui.Run(() =>
+            {
+                Ui.Messages.Clear();
+                Assert.Null(new SQL(null, "localhost", "master", "sa", "wrong").ListAllDataBases());
+                Assert.Null(new SQL(null, "127.0.0.1,1", "master", "sa", "sa").ListAllDataBases());
+                Assert.Contains("Login failed for user 'sa'.", Ui.Messages[0]);
+                Assert.Equal(2, Ui.Messages.Count);
+            });
+        }
+    }
+}
