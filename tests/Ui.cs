@@ -89,11 +89,18 @@ namespace SqlBuilder.Tests
                 }
                 else if (f.GetType().FullName.Contains("DialogForm"))
                 {
-                    // the folder dialog: its selection goes to the dialog, then OK
+                    // the folder or file dialog: the path goes to the dialog, then OK
                     var owner = (CommonDialog)f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
                     string path = Next() as string;
                     if (path == null) { f.DialogResult = DialogResult.Cancel; continue; }
-                    owner.GetType().GetField("selectedPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, path);
+                    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+                    if (owner is FileDialog)
+                    {
+                        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Private).GetValue(owner)).Text = path;
+                        typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Private).Invoke(owner, new object[] { null, EventArgs.Empty });
+                        continue;
+                    }
+                    owner.GetType().GetField("selectedPath", Private).SetValue(owner, path);
                     f.DialogResult = DialogResult.OK;
                 }
                 else if (f.GetType() == typeof(Form) && f.Controls.OfType<TextBox>().Count() == 1)
