@@ -16,7 +16,8 @@ CREATE TABLE IF NOT EXISTS [sys.columns](object_id int, column_id int, name nvar
 CREATE TABLE IF NOT EXISTS [sys.types](user_type_id int, system_type_id int, name nvarchar(128));
 CREATE TABLE IF NOT EXISTS [sys.default_constraints](name nvarchar(128), parent_object_id int, parent_column_id int, definition nvarchar);
 CREATE TABLE IF NOT EXISTS [sys.indexes](object_id int, index_id int, name nvarchar(128), is_primary_key bit, is_unique bit, is_unique_constraint bit);
-CREATE TABLE IF NOT EXISTS [sys.index_columns](object_id int, index_id int, column_id int, key_ordinal int);";
+CREATE TABLE IF NOT EXISTS [sys.index_columns](object_id int, index_id int, column_id int, key_ordinal int);
+CREATE TABLE IF NOT EXISTS [sys.identity_columns](object_id int, last_value bigint);";
 
     /// <summary>The types of sys.types with their ids and sizes in bytes (0: from the declaration).</summary>
     public static readonly (string Name, int Id, int Size)[] Types =

@@ -606,8 +606,13 @@ public class Engine : IDisposable
             }
             sqlite.Insert(columns.Count - 1, $"[{col}] {type}{(args.Length > 0 && size >= 0 ? "(" + args + ")" : "")}{(nullable || identity ? "" : " NOT NULL")}{sqliteDef}");
             if (identity)
+            {
+                // values are not used again after a delete, as on SQL Server
+                Catalog.Run(conn, "INSERT INTO [sys.identity_columns] VALUES (@o, 0)", ("@o", id));
                 triggers.Add($"CREATE TRIGGER [identity_{table}] AFTER INSERT ON [{table}] WHEN NEW.[{col}] IS NULL BEGIN " +
-                    $"UPDATE [{table}] SET [{col}] = (SELECT IFNULL(MAX([{col}]), 0) + 1 FROM [{table}]) WHERE rowid = NEW.rowid; END");
+                    $"UPDATE [sys.identity_columns] SET last_value = MAX(last_value, (SELECT IFNULL(MAX([{col}]), 0) FROM [{table}])) + 1 WHERE object_id = {id}; " +
+                    $"UPDATE [{table}] SET [{col}] = (SELECT last_value FROM [sys.identity_columns] WHERE object_id = {id}) WHERE rowid = NEW.rowid; END");
+            }
         }
         int index = 0;
         foreach (var key in keys)
@@ -659,7 +664,7 @@ public class Engine : IDisposable
 
     void RemoveObject(long id)
     {
-        foreach (string t in new[] { "sys.objects", "sys.sql_modules", "sys.columns", "sys.indexes", "sys.index_columns" })
+        foreach (string t in new[] { "sys.objects", "sys.sql_modules", "sys.columns", "sys.indexes", "sys.index_columns", "sys.identity_columns" })
             Catalog.Run(conn, $"DELETE FROM [{t}] WHERE object_id = @o", ("@o", id));
         Catalog.Run(conn, "DELETE FROM [sys.default_constraints] WHERE parent_object_id = @o", ("@o", id));
     }
