@@ -58,7 +58,7 @@ namespace SqlBuilder.Tests
                 var f = Start(dir1);
                 var combo = Ui.Get<ComboBox>(f, "cmbWorkDir");
                 Assert.True(Directory.Exists(Path.Combine(dir1, "Scripts")) && Directory.Exists(Path.Combine(dir1, "DatabaseBackup")));
-                Assert.Equal(dir1 + "\\", combo.Text);
+                Assert.Equal(Functions.Terminate(dir1), combo.Text);
                 Ui.Answer(dir2, DialogResult.Yes);
                 Ui.Call(f, "OnToolbarAddWorkDir");
                 Ui.Answer(dir1);
@@ -66,19 +66,19 @@ namespace SqlBuilder.Tests
                 Ui.Call(f, "OnToolbarAddWorkDir");
                 Assert.Contains("The directory already exists in the list!", Ui.Messages.Last());
                 Assert.Equal(2, combo.Items.Count);
-                combo.SelectedItem = dir1 + "\\";
+                combo.SelectedItem = Functions.Terminate(dir1);
                 f.Dispose();
 
                 f = Start();
                 combo = Ui.Get<ComboBox>(f, "cmbWorkDir");
                 Assert.Equal(2, combo.Items.Count);
-                Assert.Equal(dir1 + "\\", combo.Text);
+                Assert.Equal(Functions.Terminate(dir1), combo.Text);
                 Ui.Answer(DialogResult.Yes);
                 Ui.Call(f, "OnToolbarDelWorkDir");
                 Assert.Single(combo.Items);
                 f.Dispose();
             });
-            Assert.Equal(new[] { dir2 + "\\" }, Functions.GetWorkDirectories());
+            Assert.Equal(new[] { Functions.Terminate(dir2) }, Functions.GetWorkDirectories());
         }
 
         [Fact]
@@ -111,7 +111,7 @@ namespace SqlBuilder.Tests
                 Ui.Call(f, "OnToolbarAddWorkDir");
                 Assert.Equal("Sql Server", server.Text);
                 Assert.False(trusted.Checked);
-                Ui.Get<ComboBox>(f, "cmbWorkDir").SelectedItem = dir1 + "\\";
+                Ui.Get<ComboBox>(f, "cmbWorkDir").SelectedItem = Functions.Terminate(dir1);
                 Assert.Equal("localhost", server.Text);
                 Assert.Equal("secret", password.GetText(false));
                 Assert.True(trusted.Checked);

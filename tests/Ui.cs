@@ -50,7 +50,7 @@ namespace SqlBuilder.Tests
                 catch (Exception e) { error = e; }
                 finally { done.Set(); }
             });
-            Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the UI did not finish in time");
+            Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the UI did not finish in time; messages: " + string.Join(" | ", Messages));
             if (error != null) throw new Exception(error.Message, error);
         }
 

@@ -129,13 +129,13 @@ namespace SqlBuilder
 		#region Strings
 
 		/// <summary>
-		/// Appends a backslash to a directory unless it ends with a path separator.
+		/// Appends a backslash to a directory; the path takes the program's one form, with
+		/// backslashes, also where the system hands it back with '/'.
 		/// </summary>
 		public static string Terminate(string s_Dir)
 		{
-			if (s_Dir.EndsWith("\\") || s_Dir.EndsWith("/"))
-				return s_Dir;
-			return s_Dir + "\\";
+			s_Dir = s_Dir.Replace('/', '\\');
+			return s_Dir.EndsWith("\\") ? s_Dir : s_Dir + "\\";
 		}
 
 		/// <summary>
