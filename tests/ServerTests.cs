@@ -66,6 +66,9 @@ namespace SqlBuilder.Tests
                 Assert.StartsWith("CREATE PROCEDURE GetAll AS", rtf.Text);
                 Assert.Equal("Comment:", Ui.Get<Label>(f, "lblComment").Text);
                 Assert.Equal("all persons", Ui.Get<TextBox>(f, "txtComment").Text);
+                Ui.Get<TextBox>(f, "txtComment").Text = "every person";
+                Ui.Call(f, "OnTextCommentKeyUp", null, new KeyEventArgs(Keys.N));
+                Assert.Equal("every person ", File.ReadAllText(Path.Combine(frmMain.WorkDir, "Scripts", db, "GetAll.proc")));
 
                 // a new name asks, then shows the template that CTRL+E creates
                 Ui.Answer((Action<Form>)(d =>

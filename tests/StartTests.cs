@@ -49,6 +49,32 @@ namespace SqlBuilder.Tests
         }
 
         [Fact]
+        public void ANewerVersionIsToldOnce()
+        {
+            Ui.ResetRegistry();
+            string version = Path.Combine(Functions.ExePath, "UpdateServer", "version.txt");
+            File.WriteAllText(version, "9.1");
+            try
+            {
+                Ui.Run(() =>
+                {
+                    for (int run = 0; run < 2; run++)
+                    {
+                        Ui.Messages.Clear();
+                        var f = Start();
+                        Ui.Pump(1500);
+                        Assert.Equal(run == 0 ? new[] { "SqlBuilder version 9.1 is available.\nYou are running version 5.4." } : new string[0], Ui.Messages);
+                        f.Dispose();
+                    }
+                });
+            }
+            finally
+            {
+                File.WriteAllText(version, "5.4");
+            }
+        }
+
+        [Fact]
         public void WorkingDirectoriesAreAddedRefusedRemovedAndRemembered()
         {
             Ui.ResetRegistry();

@@ -25,10 +25,11 @@ namespace SqlBuilder
 		{
 			try
 			{
-				string s_Address = ConfigurationManager.AppSettings["UpdateAddress"];
-				if (s_Address == null)
+				Configuration i_Config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
+				KeyValueConfigurationElement i_Address = i_Config.AppSettings.Settings["UpdateAddress"];
+				if (i_Address == null)
 					return;
-				Uri i_Uri = new Uri(new Uri(Functions.ExePath.Replace('\\', '/')), s_Address);
+				Uri i_Uri = new Uri(new Uri(Functions.ExePath.Replace('\\', '/')), i_Address.Value);
 				Version i_Newest;
 				using (WebClient i_Client = new WebClient())
 					i_Newest = new Version(i_Client.DownloadString(i_Uri).Trim());
