@@ -84,7 +84,7 @@ namespace SqlBuilder.Controls
 				return false;
 			if (b_AskText)
 			{
-				string s_Find = AskText(ms_Find);
+				string s_Find = frmMsgBox.Input(FindForm(), "Find", "Find text:", ms_Find);
 				if (s_Find == null || s_Find.Length == 0)
 					return false;
 				ms_Find = s_Find;
@@ -117,28 +117,6 @@ namespace SqlBuilder.Controls
 			}
 			Status(string.Format("\"{0}\" not found.", ms_Find));
 			return false;
-		}
-
-		private string AskText(string s_Default)
-		{
-			using (Form f = new Form())
-			{
-				f.Text = " Find";
-				f.FormBorderStyle = FormBorderStyle.FixedDialog;
-				f.StartPosition = FormStartPosition.CenterParent;
-				f.MinimizeBox = f.MaximizeBox = f.ShowInTaskbar = false;
-				f.ClientSize = new System.Drawing.Size(320, 64);
-				TextBox txt = new TextBox();
-				txt.Text = s_Default;
-				txt.SetBounds(10, 8, 300, 20);
-				Button btnOk = new Button();
-				btnOk.Text = "Find";
-				btnOk.DialogResult = DialogResult.OK;
-				btnOk.SetBounds(235, 34, 75, 24);
-				f.Controls.AddRange(new Control[] { txt, btnOk });
-				f.AcceptButton = btnOk;
-				return f.ShowDialog(FindForm()) == DialogResult.OK ? txt.Text : null;
-			}
 		}
 
 		/// <summary>

@@ -163,7 +163,7 @@ namespace SqlBuilder.Controls
 						GotoLine();
 						break;
 					case Keys.F:
-						string s_Find = InputBox("Find", "Find text:", SelectionLength > 0 ? SelectedText : ms_Find);
+						string s_Find = frmMsgBox.Input(FindForm(), "Find", "Find text:", SelectionLength > 0 ? SelectedText : ms_Find);
 						if (s_Find != null && s_Find.Length > 0)
 						{
 							ms_Find = s_Find;
@@ -194,7 +194,7 @@ namespace SqlBuilder.Controls
 
 		private void GotoLine()
 		{
-			string s_Line = InputBox("Goto line", string.Format("Line number (1 - {0}):", Lines.Length), "");
+			string s_Line = frmMsgBox.Input(FindForm(), "Goto line", string.Format("Line number (1 - {0}):", Lines.Length), "");
 			if (s_Line == null)
 				return;
 			int s32_Line = Functions.ToInt(s_Line);
@@ -238,10 +238,10 @@ namespace SqlBuilder.Controls
 		{
 			if (ReadOnly)
 				return;
-			string s_Find = InputBox("Replace", "Find text:", SelectionLength > 0 ? SelectedText : ms_Find);
+			string s_Find = frmMsgBox.Input(FindForm(), "Replace", "Find text:", SelectionLength > 0 ? SelectedText : ms_Find);
 			if (s_Find == null || s_Find.Length == 0)
 				return;
-			string s_Replace = InputBox("Replace", "Replace \"" + s_Find + "\" with:", "");
+			string s_Replace = frmMsgBox.Input(FindForm(), "Replace", "Replace \"" + s_Find + "\" with:", "");
 			if (s_Replace == null)
 				return;
 			ms_Find = s_Find;
@@ -269,39 +269,6 @@ namespace SqlBuilder.Controls
 			i_Parser.Parse(sb.ToString(), true, true);
 			ReplaceRtf(i_Parser.GetRtf(Font), Math.Min(SelectionStart, sb.Length), 0);
 			Status(string.Format("{0} times replaced.", s32_Count));
-		}
-
-		/// <summary>
-		/// Asks for a text; null when cancelled.
-		/// </summary>
-		private string InputBox(string s_Title, string s_Prompt, string s_Default)
-		{
-			using (Form f = new Form())
-			{
-				f.Text = " " + s_Title;
-				f.FormBorderStyle = FormBorderStyle.FixedDialog;
-				f.StartPosition = FormStartPosition.CenterParent;
-				f.MinimizeBox = f.MaximizeBox = f.ShowInTaskbar = false;
-				f.ClientSize = new Size(320, 90);
-				Label lbl = new Label();
-				lbl.Text = s_Prompt;
-				lbl.SetBounds(10, 8, 300, 18);
-				TextBox txt = new TextBox();
-				txt.Text = s_Default;
-				txt.SetBounds(10, 28, 300, 20);
-				Button btnOk = new Button();
-				btnOk.Text = "OK";
-				btnOk.DialogResult = DialogResult.OK;
-				btnOk.SetBounds(150, 58, 75, 24);
-				Button btnCancel = new Button();
-				btnCancel.Text = "Cancel";
-				btnCancel.DialogResult = DialogResult.Cancel;
-				btnCancel.SetBounds(235, 58, 75, 24);
-				f.Controls.AddRange(new Control[] { lbl, txt, btnOk, btnCancel });
-				f.AcceptButton = btnOk;
-				f.CancelButton = btnCancel;
-				return f.ShowDialog(FindForm()) == DialogResult.OK ? txt.Text : null;
-			}
 		}
 	}
 }

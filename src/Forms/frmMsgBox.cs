@@ -99,5 +99,38 @@ namespace SqlBuilder
 		{
 			return Show(owner, "Question", s_Text, SystemColors.ControlText, DialogResult.Yes, DialogResult.No, DialogResult.Cancel);
 		}
+
+		/// <summary>
+		/// Asks for a text; null when cancelled.
+		/// </summary>
+		public static string Input(IWin32Window owner, string s_Title, string s_Prompt, string s_Default)
+		{
+			using (Form f = new Form())
+			{
+				f.Text = " " + s_Title;
+				f.FormBorderStyle = FormBorderStyle.FixedDialog;
+				f.StartPosition = FormStartPosition.CenterParent;
+				f.MinimizeBox = f.MaximizeBox = f.ShowInTaskbar = false;
+				f.ClientSize = new Size(320, 90);
+				Label lbl = new Label();
+				lbl.Text = s_Prompt;
+				lbl.SetBounds(10, 8, 300, 18);
+				TextBox txt = new TextBox();
+				txt.Text = s_Default;
+				txt.SetBounds(10, 28, 300, 20);
+				Button btnOk = new Button();
+				btnOk.Text = "OK";
+				btnOk.DialogResult = DialogResult.OK;
+				btnOk.SetBounds(150, 58, 75, 24);
+				Button btnCancel = new Button();
+				btnCancel.Text = "Cancel";
+				btnCancel.DialogResult = DialogResult.Cancel;
+				btnCancel.SetBounds(235, 58, 75, 24);
+				f.Controls.AddRange(new Control[] { lbl, txt, btnOk, btnCancel });
+				f.AcceptButton = btnOk;
+				f.CancelButton = btnCancel;
+				return f.ShowDialog(owner) == DialogResult.OK ? txt.Text : null;
+			}
+		}
 	}
 }
