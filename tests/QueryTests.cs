@@ -51,14 +51,23 @@ namespace SqlBuilder.Tests
                 grid.OnGridAction(new KeyEventArgs(Keys.Control | Keys.F));
                 Assert.Equal("\"nobody\" not found.", status.Text);
 
+                // each table keeps its scroll position
+                var rows = Run(f, db, "SELECT a.Name FROM Person a, Person b, Person c, Person d, Person e, Person g\r\nSELECT 1 AS x, 2 AS y");
+                Assert.True(q.IsDisposed);
+                q = rows;
+                grid = Ui.Get<DataGridEx>(q, "dataGrid");
+                combo = Ui.Get<ComboBox>(q, "comboTables");
+                grid.VertScrollPos = 20;
+                combo.SelectedIndex = 1;
+                Assert.Equal(0, grid.VertScrollPos);
+                combo.SelectedIndex = 0;
+                Assert.Equal(20, grid.VertScrollPos);
+
                 Ui.Messages.Clear();
                 Ui.Call(q, "OnToolbarButton", null, new ToolBarButtonClickEventArgs(Ui.Get<ToolBarButton>(q, "tbButtonHelp")));
                 Assert.Contains("Keyboard shortcuts for Result View", Ui.Messages.Single());
 
-                var next = Run(f, db, "SELECT 1 AS a, 2 AS b");
-                Assert.NotSame(q, next);
-                Assert.True(q.IsDisposed);
-                next.Close();
+                q.Close();
                 f.Dispose();
             });
         }

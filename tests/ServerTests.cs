@@ -125,6 +125,9 @@ namespace SqlBuilder.Tests
                 var query = Ui.Get<frmQuery>(f, "mi_QueryWnd");
                 Assert.Equal(2, Ui.Get<DataSet>(query, "mi_DataSet").Tables[0].Rows.Count);
                 query.Close();
+                rtf.Text = "EXEC GetAll";
+                Key(f, Keys.Control | Keys.E);
+                Assert.Equal(2, Ui.Get<DataSet>(Ui.Get<frmQuery>(f, "mi_QueryWnd"), "mi_DataSet").Tables[0].Rows.Count);
 
                 string newDb = "New" + db;
                 AddFile(f, "master\\create.sql", "CREATE DATABASE " + newDb);

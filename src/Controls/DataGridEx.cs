@@ -22,6 +22,13 @@ namespace SqlBuilder.Controls
 		/// </summary>
 		public event EventHandler ReloadRequest;
 
+		public DataGridEx()
+		{
+			// Mono's DataGrid raises no Scroll event: its scroll bars tell when it scrolls
+			VertScrollBar.ValueChanged += delegate { OnScroll(EventArgs.Empty); };
+			HorizScrollBar.ValueChanged += delegate { OnScroll(EventArgs.Empty); };
+		}
+
 		public StatusInfo StatusBar
 		{
 			get { return mi_StatusBar; }
@@ -59,8 +66,10 @@ namespace SqlBuilder.Controls
 			get { return HorizScrollBar.Value; }
 			set
 			{
-				if (value > 0 && value <= HorizScrollBar.Maximum)
-					GridHScrolled(this, new ScrollEventArgs(ScrollEventType.ThumbPosition, value));
+				if (value < 0 || value > HorizScrollBar.Maximum)
+					return;
+				HorizScrollBar.Value = value;
+				GridHScrolled(this, new ScrollEventArgs(ScrollEventType.ThumbPosition, value));
 			}
 		}
 
@@ -69,8 +78,10 @@ namespace SqlBuilder.Controls
 			get { return VertScrollBar.Value; }
 			set
 			{
-				if (value > 0 && value <= VertScrollBar.Maximum)
-					GridVScrolled(this, new ScrollEventArgs(ScrollEventType.ThumbPosition, value));
+				if (value < 0 || value > VertScrollBar.Maximum)
+					return;
+				VertScrollBar.Value = value;
+				GridVScrolled(this, new ScrollEventArgs(ScrollEventType.ThumbPosition, value));
 			}
 		}
 
