@@ -45,7 +45,12 @@ namespace SqlBuilder.Tests
                 Assert.False(File.Exists(Path.Combine(backup, "old.sql")));
                 string proc = Path.Combine(backup, db, "Procedures", "GetAll.sql");
                 Assert.StartsWith("CREATE PROCEDURE GetAll AS", File.ReadAllText(proc));
-                Assert.Contains("CONSTRAINT [PK_Person] PRIMARY KEY ([Name])", File.ReadAllText(Path.Combine(backup, db, "Tables", "Person.sql")));
+                string table = File.ReadAllText(Path.Combine(backup, db, "Tables", "Person.sql"));
+                Assert.Contains("CONSTRAINT [PK_Person] PRIMARY KEY ([Name])", table);
+                // the saved table makes the same table anew
+                var copy = new SQL(null, "localhost", "master", "sa", "sa");
+                Assert.NotNull(copy.ExecuteSQL("CREATE DATABASE " + db + "Copy\r\nGO\r\nUSE " + db + "Copy\r\nGO\r\n" + table, -1));
+                Assert.Equal(table, new SQL(null, "localhost", db + "Copy", "sa", "sa").ReadSysObject("Person", ListViewEx.eType.TABLE));
                 var date = (DateTime)new SQL(null, "localhost", db, "sa", "sa").ExecuteSQL("SELECT modify_date FROM sys.objects WHERE name = 'GetAll'", -1).Tables[0].Rows[0][0];
                 Assert.Equal(date.ToString("s"), File.GetLastWriteTime(proc).ToString("s"));
                 string xml = File.ReadAllText(Path.Combine(backup, "Backup.xml"));
