@@ -19,7 +19,6 @@ namespace SqlBuilder.Tests
             {
                 var f = ServerTests.Start(Ui.NewDir());
                 f.AddSysObjectToList(db + "\\Person.tabl", null, "");
-                string sqlChanges = null;
                 Ui.Answer((Action<Form>)(t =>
                 {
                     var grid = Ui.Get<DataGridEx>(t, "dataGrid");

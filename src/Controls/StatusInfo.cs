@@ -12,6 +12,9 @@ namespace SqlBuilder.Controls
 
 		public StatusInfo()
 		{
+			BorderStyle = BorderStyle.Fixed3D;
+			ForeColor = System.Drawing.Color.Blue;
+			Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold);
 			mi_Timer.Interval = 5000;
 			mi_Timer.Tick += new EventHandler(OnTimer);
 		}

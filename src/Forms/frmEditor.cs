@@ -24,9 +24,6 @@ namespace SqlBuilder.Forms
 			lblStatus = new StatusInfo();
 			lblStatus.Dock = DockStyle.Bottom;
 			lblStatus.Height = 20;
-			lblStatus.BorderStyle = BorderStyle.Fixed3D;
-			lblStatus.ForeColor = Color.Blue;
-			lblStatus.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
 			rtfBox.Dock = DockStyle.Fill;
 			rtfBox.HideSelection = false;
 			rtfBox.DetectUrls = false;

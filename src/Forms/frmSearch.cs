@@ -39,8 +39,6 @@ namespace SqlBuilder.Forms
 			btnSearch.Click += new EventHandler(OnButtonSearch);
 			lblStatus = new StatusInfo();
 			lblStatus.SetBounds(10, 102, 335, 20);
-			lblStatus.BorderStyle = BorderStyle.Fixed3D;
-			lblStatus.ForeColor = Color.Blue;
 			Controls.AddRange(new Control[] { lblDb, cmbDatabase, lblFind, txtFind, btnSearch, lblStatus });
 			AcceptButton = btnSearch;
 			ClientSize = new Size(355, 130);

@@ -80,11 +80,6 @@ namespace SqlBuilder
 			}
 		}
 
-		public string Name
-		{
-			get { return ms_Name; }
-		}
-
 		/// <summary>
 		/// The TableCol of each column in their order.
 		/// </summary>

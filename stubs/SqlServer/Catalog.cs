@@ -66,17 +66,6 @@ CREATE TABLE IF NOT EXISTS [sys.identity_columns](object_id int, last_value bigi
         return Scalar(master, "SELECT name FROM [sys.databases] WHERE name = @n COLLATE NOCASE", ("@n", db)) as string;
     }
 
-    public string[] Names()
-    {
-        using var master = Open("master");
-        using var cmd = master.CreateCommand();
-        cmd.CommandText = "SELECT name FROM [sys.databases]";
-        using var r = cmd.ExecuteReader();
-        var names = new List<string>();
-        while (r.Read()) names.Add(r.GetString(0));
-        return names.ToArray();
-    }
-
     public void Create(string db)
     {
         if (Find(db) != null)

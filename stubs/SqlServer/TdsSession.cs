@@ -7,7 +7,6 @@ namespace SqlServerStandIn;
 public class TdsSession
 {
     const byte SQL_BATCH = 1, RPC = 3, TABULAR = 4, ATTENTION = 6, LOGIN7 = 16, PRELOGIN = 18;
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // Latin1_General_CI_AS
 
     readonly TcpClient client;
     readonly NetworkStream stream;
@@ -149,7 +148,7 @@ public class TdsSession
             return false;
         }
         w.EnvChange(1, engine.Database, "master");
-        w.EnvChangeBytes(7, Collation);
+        w.EnvChangeBytes(7, TokenWriter.Collation);
         w.EnvChange(4, packetSize.ToString(), packetSize.ToString());
         w.LoginAck();
         if (extension) w.Byte(0xAE).Byte(0xFF);

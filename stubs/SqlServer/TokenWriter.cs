@@ -24,7 +24,7 @@ public class SqlError(int number, string message, int line = 1) : Exception(mess
 
 public class TokenWriter
 {
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // Latin1_General_CI_AS
     readonly MemoryStream ms = new();
 
     public byte[] ToArray() => ms.ToArray();
