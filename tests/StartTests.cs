@@ -167,6 +167,33 @@ namespace SqlBuilder.Tests
         }
 
         [Fact]
+        public void AMessageBoxShowsItsWholeTextAndEnterAnswersYes()
+        {
+            string text = "First line\n\n" + string.Join(" ", Enumerable.Repeat("a long line that wraps", 20)) + "\nlast line";
+            Ui.Run(() =>
+            {
+                Label label = null;
+                Size needed = Size.Empty;
+                Rectangle client = Rectangle.Empty;
+                Rectangle[] buttons = null;
+                Ui.Answer((Action<Form>)(box =>
+                {
+                    label = box.Controls.OfType<Label>().Single();
+                    needed = TextRenderer.MeasureText(text, label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak);
+                    client = box.ClientRectangle;
+                    buttons = box.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>()
+                        .Select(b => box.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))).ToArray();
+                    Ui.Call(box, "ProcessDialogKey", Keys.Enter);
+                }));
+                Assert.True(frmMsgBox.Ask(null, text));
+                Assert.True(label.Width <= 600 && needed.Height <= label.Height, label.Size + " for " + needed);
+                Assert.True(client.Contains(label.Bounds), label.Bounds + " in " + client);
+                Assert.Equal(2, buttons.Length);
+                Assert.All(buttons, b => Assert.True(client.Contains(b), b + " in " + client));
+            });
+        }
+
+        [Fact]
         public void FormsOpenWhereTheyWereClosed()
         {
             Ui.ResetRegistry();

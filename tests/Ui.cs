@@ -55,7 +55,7 @@ namespace SqlBuilder.Tests
         }
 
         /// <summary>The next dialogs get these answers: a DialogResult for a message box, a
-        /// string for an input box or the folder dialog, an Action&lt;Form&gt; for a dialog of the program.</summary>
+        /// string for an input box or the folder dialog, an Action&lt;Form&gt; for any dialog of the program.</summary>
         public static void Answer(params object[] answers)
         {
             lock (Answers) foreach (object a in answers) Answers.Enqueue(a);
@@ -72,7 +72,7 @@ namespace SqlBuilder.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (!f.Visible || !f.Modal) continue;
-                if (f is frmMsgBox)
+                if (f is frmMsgBox && !(Peek() is Action<Form>))
                 {
                     Messages.Add(string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)));
                     object a = Next() ?? DialogResult.OK;

@@ -20,27 +20,21 @@ namespace SqlBuilder
 			MinimizeBox = false;
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.CenterParent;
-			AutoSize = true;
-			AutoSizeMode = AutoSizeMode.GrowAndShrink;
-			Padding = new Padding(10);
 
 			lblText = new Label();
-			lblText.AutoSize = true;
-			lblText.MaximumSize = new Size(600, 0);
 			lblText.ForeColor = c_Color;
 			lblText.Text = s_Text;
-			lblText.Dock = DockStyle.Top;
 			lblText.Padding = new Padding(0, 0, 0, 12);
 
 			panelButtons = new FlowLayoutPanel();
 			panelButtons.AutoSize = true;
-			panelButtons.Dock = DockStyle.Bottom;
 			panelButtons.FlowDirection = FlowDirection.RightToLeft;
 			for (int i = e_Buttons.Length - 1; i >= 0; i--)
 			{
 				Button btn = new Button();
 				btn.Text = e_Buttons[i].ToString();
 				btn.DialogResult = e_Buttons[i];
+				btn.TabIndex = i;
 				panelButtons.Controls.Add(btn);
 				if (i == 0)
 					AcceptButton = btn;
@@ -49,6 +43,15 @@ namespace SqlBuilder
 			}
 			Controls.Add(panelButtons);
 			Controls.Add(lblText);
+
+			// sized here: under Mono an AutoSize form leaves docked controls out, and a label doesn't wrap
+			// at its MaximumSize
+			Size k_Text = TextRenderer.MeasureText(s_Text, lblText.Font, new Size(600, 0), TextFormatFlags.WordBreak) + new Size(0, 12);
+			Size k_Buttons = panelButtons.GetPreferredSize(Size.Empty);
+			int s32_Width = Math.Max(k_Text.Width, k_Buttons.Width);
+			lblText.SetBounds(10, 10, k_Text.Width, k_Text.Height);
+			panelButtons.SetBounds(10 + s32_Width - k_Buttons.Width, 10 + k_Text.Height, k_Buttons.Width, k_Buttons.Height);
+			ClientSize = new Size(s32_Width + 20, k_Text.Height + k_Buttons.Height + 20);
 		}
 
 		private static DialogResult Show(IWin32Window owner, string s_Title, string s_Text, Color c_Color, params DialogResult[] e_Buttons)
