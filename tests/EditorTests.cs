@@ -23,7 +23,7 @@ namespace SqlBuilder.Tests
             for (int i = 0; i < names.Length; i++)
             {
                 string file = Path.Combine(db, names[i]);
-                File.WriteAllText(file, "-- file " + names[i] + "\r\nSELECT 'text' FROM Person\r\nGO\r\nSELECT 2\r\n", Encoding.Unicode);
+                File.WriteAllText(file, "-- file " + names[i] + "\r\nSELECT 'text' FROM Person\r\nGO\r\nSELECT o.Id\r\n", Encoding.Unicode);
                 File.SetLastWriteTime(file, new DateTime(2020, 1, 1).AddDays(i));
             }
             return dir;
@@ -88,13 +88,14 @@ namespace SqlBuilder.Tests
                 Assert.Equal(Color.Blue.ToArgb(), ColorOf("SELECT").ToArgb());
                 Assert.Equal(Color.Red.ToArgb(), ColorOf("'text'").ToArgb());
                 Assert.Equal(Color.Black.ToArgb(), ColorOf("Person").ToArgb());
+                Assert.Equal(Color.Black.ToArgb(), ColorOf("o.Id").ToArgb());
                 Assert.False(rtf.TextModified);
 
                 rtf.Select(0, 0);
                 rtf.SelectedText = "-- changed\n";
                 Assert.True(rtf.TextModified);
                 Select(list, "b.sql");
-                Assert.StartsWith("-- changed\r\n-- file a.sql\r\nSELECT 'text' FROM Person\r\nGO\r\nSELECT 2", File.ReadAllText(a));
+                Assert.StartsWith("-- changed\r\n-- file a.sql\r\nSELECT 'text' FROM Person\r\nGO\r\nSELECT o.Id", File.ReadAllText(a));
 
                 // F5 asks before it throws changes away
                 rtf.SelectedText = "junk ";
@@ -121,12 +122,15 @@ namespace SqlBuilder.Tests
                 Select(list, "a.sql");
                 Select(list, "b.sql");
                 Select(list, "c.tabl");
-                Ui.Call(f, "OnRtfBoxKeyDown", rtf, new KeyEventArgs(Keys.Control | Keys.Tab));
+                // the editor takes CTRL+Tab as its own key, so the form doesn't move the focus with it
+                Assert.True((bool)Ui.Call(rtf, "IsInputKey", Keys.Control | Keys.Tab));
+                void CtrlTab() => Ui.Call(rtf, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Tab));
+                CtrlTab();
                 Assert.Equal("b.sql", list.SelectedItem.s_FileName);
-                Ui.Call(f, "OnRtfBoxKeyDown", rtf, new KeyEventArgs(Keys.Control | Keys.Tab));
+                CtrlTab();
                 Assert.Equal("a.sql", list.SelectedItem.s_FileName);
-                Ui.Call(f, "OnRtfBoxKeyUp", rtf, new KeyEventArgs(Keys.ControlKey));
-                Ui.Call(f, "OnRtfBoxKeyDown", rtf, new KeyEventArgs(Keys.Control | Keys.Tab));
+                Ui.Call(rtf, "OnKeyUp", new KeyEventArgs(Keys.ControlKey));
+                CtrlTab();
                 Assert.Equal("c.tabl", list.SelectedItem.s_FileName);
 
                 // an edit of b.sql is undone after coming back to it; caret and selection come back

@@ -131,6 +131,14 @@ namespace SqlBuilder.Controls
 				mi_StatusBar.SetTransientText(s_Text);
 		}
 
+		/// <summary>
+		/// CTRL+Tab goes to KeyDown (the file list's toggle), not to the form's focus change.
+		/// </summary>
+		protected override bool IsInputKey(Keys keyData)
+		{
+			return keyData == (Keys.Control | Keys.Tab) || base.IsInputKey(keyData);
+		}
+
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			base.OnKeyDown(e);

@@ -101,10 +101,14 @@ namespace SqlBuilder
 			foreach (Color c in mc_Colors)
 				sb.AppendFormat(@"\red{0}\green{1}\blue{2};", c.R, c.G, c.B);
 			sb.AppendFormat(@"}}\f0\fs{0} ", (int) Math.Round(i_Font.SizeInPoints * 2));
+			int s32_Last = 0;
 			foreach (kToken k_Token in mi_Tokens)
 			{
+				// only where the colour changes: Mono's RichTextBox switches late after a short run
 				int s32_Color = mb_Colors ? (int) k_Token.e_Type + 1 : 1;
-				sb.Append(@"\cf" + s32_Color + " ");
+				if (s32_Color != s32_Last)
+					sb.Append(@"\cf" + s32_Color + " ");
+				s32_Last = s32_Color;
 				foreach (char c in k_Token.s_Text)
 				{
 					if (c == '\\' || c == '{' || c == '}')
