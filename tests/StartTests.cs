@@ -78,7 +78,8 @@ namespace SqlBuilder.Tests
         public void WorkingDirectoriesAreAddedRefusedRemovedAndRemembered()
         {
             Ui.ResetRegistry();
-            string dir1 = Ui.NewDir(), dir2 = Ui.NewDir();
+            // dir2 is the parent of dir1: it is added beside it
+            string dir2 = Ui.NewDir(), dir1 = Directory.CreateDirectory(Path.Combine(dir2, "work")).FullName;
             Ui.Run(() =>
             {
                 var f = Start(dir1);
@@ -87,24 +88,24 @@ namespace SqlBuilder.Tests
                 Assert.Equal(Functions.Terminate(dir1), combo.Text);
                 Ui.Answer(dir2, DialogResult.Yes);
                 Ui.Call(f, "OnToolbarAddWorkDir");
+                Assert.Equal(Functions.Terminate(dir2), combo.Text);
                 Ui.Answer(dir1);
                 Ui.Messages.Clear();
                 Ui.Call(f, "OnToolbarAddWorkDir");
                 Assert.Contains("The directory already exists in the list!", Ui.Messages.Last());
                 Assert.Equal(2, combo.Items.Count);
-                combo.SelectedItem = Functions.Terminate(dir1);
                 f.Dispose();
 
                 f = Start();
                 combo = Ui.Get<ComboBox>(f, "cmbWorkDir");
                 Assert.Equal(2, combo.Items.Count);
-                Assert.Equal(Functions.Terminate(dir1), combo.Text);
+                Assert.Equal(Functions.Terminate(dir2), combo.Text);
                 Ui.Answer(DialogResult.Yes);
                 Ui.Call(f, "OnToolbarDelWorkDir");
                 Assert.Single(combo.Items);
                 f.Dispose();
             });
-            Assert.Equal(new[] { Functions.Terminate(dir2) }, Functions.GetWorkDirectories());
+            Assert.Equal(new[] { Functions.Terminate(dir1) }, Functions.GetWorkDirectories());
         }
 
         [Fact]

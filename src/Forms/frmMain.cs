@@ -684,7 +684,7 @@ namespace SqlBuilder.Forms
 			}
 			// select 
 			string        s_WorkDir = (string) Functions.RegistryRead(Functions.eReg.Main, "WorkDirSelected", "");
-			cmbWorkDir.SelectedIndex = cmbWorkDir.FindString(s_WorkDir);
+			cmbWorkDir.SelectedIndex = cmbWorkDir.FindStringExact(s_WorkDir);
 
 			EnableWorkDir(true);
 
@@ -786,7 +786,7 @@ namespace SqlBuilder.Forms
 				return;
 
 			string  s_NewWorkDir = Functions.Terminate(fd.SelectedPath);
-			if (cmbWorkDir.FindString(s_NewWorkDir) >= 0)
+			if (cmbWorkDir.FindStringExact(s_NewWorkDir) >= 0)
 			{
 				frmMsgBox.Err(this, "The directory already exists in the list!");
 				return;
