@@ -177,7 +177,7 @@ namespace SqlBuilder.Tests
                 Size needed = Size.Empty;
                 Rectangle client = Rectangle.Empty;
                 Rectangle[] buttons = null;
-                Ui.Answer((Action<Form>)(box =>
+                Ui.Answer((Action<frmMsgBox>)(box =>
                 {
                     label = box.Controls.OfType<Label>().Single();
                     needed = TextRenderer.MeasureText(text, label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak);

@@ -55,7 +55,8 @@ namespace SqlBuilder.Tests
         }
 
         /// <summary>The next dialogs get these answers: a DialogResult for a message box, a
-        /// string for an input box or the folder dialog, an Action&lt;Form&gt; for any dialog of the program.</summary>
+        /// string for an input box or the folder dialog, an Action&lt;Form&gt; for a dialog of the program
+        /// (an Action&lt;frmMsgBox&gt; for a message box).</summary>
         public static void Answer(params object[] answers)
         {
             lock (Answers) foreach (object a in answers) Answers.Enqueue(a);
@@ -72,11 +73,12 @@ namespace SqlBuilder.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (!f.Visible || !f.Modal) continue;
-                if (f is frmMsgBox && !(Peek() is Action<Form>))
+                if (f is frmMsgBox)
                 {
                     Messages.Add(string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)));
                     object a = Next() ?? DialogResult.OK;
-                    f.DialogResult = a is DialogResult r ? r : DialogResult.OK;
+                    if (a is Action<frmMsgBox> look) look((frmMsgBox)f);
+                    else f.DialogResult = a is DialogResult r ? r : DialogResult.OK;
                 }
                 else if (Peek() is Action<Form> act)
                 {
