@@ -85,6 +85,29 @@ namespace SqlBuilder.Tests
                 Key(f, Keys.Control | Keys.E);
                 Assert.Equal(true, new SQL(null, "localhost", db, "sa", "sa").SysObjectExists("Orders"));
 
+                // a new name that begins an existing one, and the first table of a new database
+                Assert.NotNull(new SQL(null, "localhost", "master", "sa", "sa").ExecuteSQL("CREATE DATABASE " + db + "e", -1));
+                foreach (var (database, name) in new[] { (db, "Order"), (db + "e", "Orders") })
+                {
+                    bool free = false;
+                    Ui.Answer((Action<Form>)(d =>
+                    {
+                        Ui.Get<ComboBox>(d, "cmbDatabase").SelectedItem = database;
+                        Ui.Get<RadioButton>(d, "radioTable").Checked = true;
+                        var cmb = Ui.Get<ComboBox>(d, "cmbObjName");
+                        free = cmb.Enabled && cmb.Text == "";
+                        items = Ui.Get<Label>(d, "lblName").Text;
+                        cmb.Text = name;
+                        Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
+                    }), DialogResult.Yes, DialogResult.OK);
+                    Ui.Messages.Clear();
+                    Ui.Call(f, "OnToolbarAddFileList");
+                    Assert.True(free, database);
+                    Assert.Contains($"Do you want to create a new table '{name}'?", Ui.Messages[0]);
+                    Assert.StartsWith($"IF object_id('{name}') IS NULL", rtf.Text);
+                }
+                Assert.Equal("Name:  0 Items", items);
+
                 Ui.Answer((Action<Form>)(d =>
                 {
                     Ui.Get<RadioButton>(d, "radioFile").Checked = true;

@@ -121,14 +121,8 @@ namespace SqlBuilder.Forms
             // A null list leaves the name combo disabled and Add unreachable through it.
             if( aObjects == null ) { return; }
             lblName.Text= "Name:  " + aObjects.Length + " Items";
-            if( aObjects.Length == 0 )
-            {
-                // Shown as text only; the combo stays disabled so "<EMPTY>" cannot be submitted as
-                // a name.
-                cmbObjName.Text= "<EMPTY>";
-                return;
-            }
-            // The designer sets Sorted; turning it off keeps the order the server returned.
+            // The designer sets Sorted; turning it off keeps the order the server returned. With no
+            // objects the combo is enabled all the same, so that the first one can be typed in.
             cmbObjName.Sorted= false;
             cmbObjName.Enabled=true;
             cmbObjName.DropDownWidth= 450;
@@ -171,10 +165,9 @@ namespace SqlBuilder.Forms
             if( cmbObjName.Visible )
             {
                 s_Obj= cmbObjName.Text.Trim();
-                // A name not found in the list is treated as a new object; FindString matches by
-                // prefix, so a typed name that begins an existing entry counts as existing and no
-                // creation script is made.
-                if( cmbObjName.FindString( s_Obj ) == -1 )
+                // A name not found in the list is treated as a new object, also one that begins an
+                // existing entry.
+                if( cmbObjName.FindStringExact( s_Obj ) == -1 )
                 {
                     // Declining keeps the dialog open with its result still Cancel, so the caller
                     // gets no item.
