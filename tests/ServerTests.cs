@@ -228,8 +228,9 @@ namespace SqlBuilder.Tests
                 Ui.Messages.Clear();
                 Assert.Null(new SQL(null, "localhost", "master", "sa", "wrong").ListAllDataBases());
                 Assert.Null(new SQL(null, "127.0.0.1,1", "master", "sa", "sa").ListAllDataBases());
+                Assert.Null(new SQL(null, "localhost", "master", "sa", "wrong").ExecuteSQL("SELECT 1", 1));
                 Assert.Contains("Login failed for user 'sa'.", Ui.Messages[0]);
-                Assert.Equal(2, Ui.Messages.Count);
+                Assert.StartsWith("Login failed for user 'sa'.", Ui.Messages[2]);
             });
         }
     }

@@ -279,13 +279,14 @@ namespace SqlBuilder
 			DataSet ds = new DataSet();
 			string[] s_Lines = Regex.Split(s_Code.Replace("\r\n", "\n"), "\n");
 			StringBuilder sb = new StringBuilder();
-			int s32_BatchLine = 0;
+			int s32_BatchLine = -1;	// -1 until connected: a login error has no line in the code
 			Measure i_Measure = new Measure();
 			try
 			{
 				using (SqlConnection i_Conn = new SqlConnection(ms_Connect))
 				{
 					i_Conn.Open();
+					s32_BatchLine = 0;
 					i_Measure.Start();
 					for (int i = 0; i <= s_Lines.Length; i++)
 					{
@@ -319,7 +320,7 @@ namespace SqlBuilder
 			{
 				ms_ExecuteTime = i_Measure.ElapsedTimeStr;
 				string s_Msg = ex.Message;
-				if (i_ServerLine > 0 && ex.LineNumber > 0)
+				if (i_ServerLine > 0 && ex.LineNumber > 0 && s32_BatchLine >= 0)
 					s_Msg = string.Format("Error in line {0}:\n{1}", ex.LineNumber + s32_BatchLine + i_ServerLine - 1, ex.Message);
 				frmMsgBox.Err(mi_Owner, s_Msg);
 				return null;
