@@ -140,6 +140,7 @@ namespace SqlBuilder.Tests
                 Ui.Messages.Clear();
                 Key(f, Keys.Control | Keys.E);
                 Assert.Contains("Error in line 4:\nInvalid object name 'Nobody'.", Ui.Messages.Single());
+                Assert.Equal(Cursors.Default, f.Cursor);
                 Assert.Contains("SELECT * FROM Nobody", File.ReadAllText(Path.Combine(frmMain.WorkDir, "Scripts", db, "count.sql")));
 
                 // only the selection runs; its rows open the result window

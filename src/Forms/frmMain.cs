@@ -1679,96 +1679,103 @@ namespace SqlBuilder.Forms
 				return true;
 
 			this.Cursor = Cursors.WaitCursor;
-			this.lblStatus.Text = ""; 
-			int     			i_SeverLine = 1;
+			try
+			{
+				this.lblStatus.Text = ""; 
+				int     			i_SeverLine = 1;
 
-			string   			s_SelectedText = this.rtfBox.SelectedText;
-			Parser   			parser = new Parser();
-			// The whole text is reparsed only when nothing is selected; with a selection the
-			// selected text alone is executed.
-			this.rtfBox.ReplaceRtf(parser, s_SelectedText.Length == 0);
-			string   			s_Command = parser.SQL;
+				string   			s_SelectedText = this.rtfBox.SelectedText;
+				Parser   			parser = new Parser();
+				// The whole text is reparsed only when nothing is selected; with a selection the
+				// selected text alone is executed.
+				this.rtfBox.ReplaceRtf(parser, s_SelectedText.Length == 0);
+				string   			s_Command = parser.SQL;
 		
-			if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
-			{
-				if (b_ClearServerChache)
+				if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
 				{
+					if (b_ClearServerChache)
+					{
+						SQL			ado = new SQL(this, Server, item.s_DataBase, User, Password);
+						if (ado.ExecuteSQL("DBCC FREEPROCCACHE \n DBCC DROPCLEANBUFFERS", -1) == null)
+							frmMsgBox.Err(this, "Error clearing server cache!");
+					}
+				
+					// SQL and table files are written to disk before execution, so the file is saved
+					// even if the statement fails.
+					Functions.SaveStringToFile(this, item.s_FullPath, s_Command, System.Text.Encoding.Unicode);
+				
+					if (s_SelectedText.Length > 0)
+					{
+						s_Command = s_SelectedText;
+						// The starting line of the selection is passed so server error line numbers
+						// refer to the editor's lines.
+						i_SeverLine = this.rtfBox.GetLineFromChar(this.rtfBox.SelectionStart);
+					}
+				}
+				else
+				{
+					if (this.mb_ExecMsgOnce && (b_ClearServerChache || s_SelectedText.Length > 0))
+					{
+						this.mb_ExecMsgOnce = false;
+						frmMsgBox.Info(this, "If you want to execute only the selected SQL code or if you want to measure execution time, please put the code into a file.\nProcedures, Views, Functions and Triggers can not be executed partially. They are always stored entirely.");
+					}
+
+					// A server object must start with CREATE; if it already exists the command is
+					// turned into ALTER, otherwise CREATE is run as written.
+					string  s_Alter = parser.AlterCreateCommand(item.e_Type.ToString(), item.s_SysObject);
+					if (s_Alter == null)
+					{
+						frmMsgBox.Err(this, "The SQL command must start with:\nCREATE " + item.e_Type + " " + item.s_SysObject);
+					 	return false;
+					}
 					SQL			ado = new SQL(this, Server, item.s_DataBase, User, Password);
-					if (ado.ExecuteSQL("DBCC FREEPROCCACHE \n DBCC DROPCLEANBUFFERS", -1) == null)
-						frmMsgBox.Err(this, "Error clearing server cache!");
-				}
-				
-				// SQL and table files are written to disk before execution, so the file is saved
-				// even if the statement fails.
-				Functions.SaveStringToFile(this, item.s_FullPath, s_Command, System.Text.Encoding.Unicode);
-				
-				if (s_SelectedText.Length > 0)
-				{
-					s_Command = s_SelectedText;
-					// The starting line of the selection is passed so server error line numbers
-					// refer to the editor's lines.
-					i_SeverLine = this.rtfBox.GetLineFromChar(this.rtfBox.SelectionStart);
-				}
-			}
-			else
-			{
-				if (this.mb_ExecMsgOnce && (b_ClearServerChache || s_SelectedText.Length > 0))
-				{
-					this.mb_ExecMsgOnce = false;
-					frmMsgBox.Info(this, "If you want to execute only the selected SQL code or if you want to measure execution time, please put the code into a file.\nProcedures, Views, Functions and Triggers can not be executed partially. They are always stored entirely.");
+					object      ob_Exists = ado.SysObjectExists(item.s_SysObject);
+					if (ob_Exists == null)
+						return false;
+					if ((bool) ob_Exists)
+						s_Command = s_Alter;
 				}
 
-				// A server object must start with CREATE; if it already exists the command is
-				// turned into ALTER, otherwise CREATE is run as written.
-				string  s_Alter = parser.AlterCreateCommand(item.e_Type.ToString(), item.s_SysObject);
-				if (s_Alter == null)
-				{
-					frmMsgBox.Err(this, "The SQL command must start with:\nCREATE " + item.e_Type + " " + item.s_SysObject);
-				 	return false;
-				}
-				SQL			ado = new SQL(this, Server, item.s_DataBase, User, Password);
-				object      ob_Exists = ado.SysObjectExists(item.s_SysObject);
-				if (ob_Exists == null)
+				SQL			adoExec = new SQL(this, Server, item.s_DataBase, User, Password);
+				DataSet		ds = adoExec.ExecuteSQL(s_Command, i_SeverLine);
+				if (ds == null)
 					return false;
-				if ((bool) ob_Exists)
-					s_Command = s_Alter;
-			}
-
-			SQL			adoExec = new SQL(this, Server, item.s_DataBase, User, Password);
-			DataSet		ds = adoExec.ExecuteSQL(s_Command, i_SeverLine);
-			if (ds == null)
-				return false;
 			   
-			if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
-				lblStatus.SetTransientText(string.Format("Executed successfully.    (Time: {0} seconds)",	adoExec.ExecuteTime));
-			else
-				lblStatus.SetTransientText(string.Format("The {0} was stored successfully.", item.e_Type.ToString().ToLower()));
+				if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
+					lblStatus.SetTransientText(string.Format("Executed successfully.    (Time: {0} seconds)",	adoExec.ExecuteTime));
+				else
+					lblStatus.SetTransientText(string.Format("The {0} was stored successfully.", item.e_Type.ToString().ToLower()));
 
-			// if execution was successfull, there is nothing to save!
-			if (s_SelectedText.Length == 0)
-				this.rtfBox.TextModified = false;
+				// if execution was successfull, there is nothing to save!
+				if (s_SelectedText.Length == 0)
+					this.rtfBox.TextModified = false;
 
-			DataTable		table = null;
-			if (ds.Tables.Count == 1)
-				table = ds.Tables[0];
-			object   o_Scalar;
-			// A single scalar or empty result is shown in the comment box; anything else opens a
-			// result window, replacing the previous one.
-			if (ds.Tables.Count <= 1 && SqlTable.IsTableScalarOrEmpty(table, out o_Scalar))
-			{
-				if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)		// put result value
-					this.txtComment.Text = Functions.DbValueForDisplay(o_Scalar, false);
+				DataTable		table = null;
+				if (ds.Tables.Count == 1)
+					table = ds.Tables[0];
+				object   o_Scalar;
+				// A single scalar or empty result is shown in the comment box; anything else opens a
+				// result window, replacing the previous one.
+				if (ds.Tables.Count <= 1 && SqlTable.IsTableScalarOrEmpty(table, out o_Scalar))
+				{
+					if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)		// put result value
+						this.txtComment.Text = Functions.DbValueForDisplay(o_Scalar, false);
+				}
+				else
+				{
+					if (this.mi_QueryWnd != null)
+						mi_QueryWnd.Close();
+					if (s_SelectedText.Length > 0)
+						parser.Parse(s_SelectedText, true, false);		// no linenumbers in query window
+					this.mi_QueryWnd = new frmQuery(parser, ds, adoExec.ExecuteTime);
+					this.mi_QueryWnd.Show();
+				}
+				return true;
 			}
-			else
+			finally
 			{
-				if (this.mi_QueryWnd != null)
-					mi_QueryWnd.Close();
-				if (s_SelectedText.Length > 0)
-					parser.Parse(s_SelectedText, true, false);		// no linenumbers in query window
-				this.mi_QueryWnd = new frmQuery(parser, ds, adoExec.ExecuteTime);
-				this.mi_QueryWnd.Show();
+				this.Cursor = Cursors.Default;
 			}
-			return true;
 		}
 		#endregion SQL execution
 
