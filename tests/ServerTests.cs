@@ -149,9 +149,12 @@ namespace SqlBuilder.Tests
                 var query = Ui.Get<frmQuery>(f, "mi_QueryWnd");
                 Assert.Equal(2, Ui.Get<DataSet>(query, "mi_DataSet").Tables[0].Rows.Count);
                 query.Close();
+                rtf.Text = "INSERT INTO Person (Name) VALUES ('Cy')\r\nSELECT Name FROM Person";
+                Key(f, Keys.Control | Keys.E);
+                Assert.Equal(3, Ui.Get<DataSet>(Ui.Get<frmQuery>(f, "mi_QueryWnd"), "mi_DataSet").Tables[0].Rows.Count);
                 rtf.Text = "EXEC GetAll";
                 Key(f, Keys.Control | Keys.E);
-                Assert.Equal(2, Ui.Get<DataSet>(Ui.Get<frmQuery>(f, "mi_QueryWnd"), "mi_DataSet").Tables[0].Rows.Count);
+                Assert.Equal(3, Ui.Get<DataSet>(Ui.Get<frmQuery>(f, "mi_QueryWnd"), "mi_DataSet").Tables[0].Rows.Count);
 
                 string newDb = "New" + db;
                 AddFile(f, "master\\create.sql", "CREATE DATABASE " + newDb);

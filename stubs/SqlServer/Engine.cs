@@ -171,9 +171,10 @@ public class Engine : IDisposable
                 string prev = s.Toks[^1].Up;
                 bool continues = t.Up switch
                 {
-                    "SELECT" => first == "INSERT" || prev is "UNION" or "ALL" or "EXCEPT" or "INTERSECT",
+                    // only an INSERT without VALUES takes a SELECT or EXEC as its source
+                    "SELECT" => InsertSource(s, first) || prev is "UNION" or "ALL" or "EXCEPT" or "INTERSECT",
                     "SET" => first == "UPDATE",
-                    "EXEC" or "EXECUTE" => first == "INSERT",
+                    "EXEC" or "EXECUTE" => InsertSource(s, first),
                     "DELETE" or "UPDATE" or "INSERT" => prev is "FOR" or "AFTER" or "OF" or "," or "ON",
                     _ => false,
                 };
@@ -182,6 +183,8 @@ public class Engine : IDisposable
             s.Toks.Add(t);
         }
     }
+
+    static bool InsertSource(Stmt s, string first) => first == "INSERT" && !s.Toks.Any(t => t.Up == "VALUES");
 
     public List<Result> ExecuteBatch(string sql, Dictionary<string, object> parameters)
     {
