@@ -46,7 +46,7 @@ namespace SqlBuilder
 
 			// sized here: under Mono an AutoSize form leaves docked controls out, and a label doesn't wrap
 			// at its MaximumSize
-			Size k_Text = TextRenderer.MeasureText(s_Text, lblText.Font, new Size(600, 0), TextFormatFlags.WordBreak) + new Size(0, 12);
+			Size k_Text = TextRenderer.MeasureText(s_Text, lblText.Font, new Size(600, 0), TextFormatFlags.WordBreak) + new Size(0, lblText.Padding.Vertical);
 			Size k_Buttons = panelButtons.GetPreferredSize(Size.Empty);
 			int s32_Width = Math.Max(k_Text.Width, k_Buttons.Width);
 			lblText.SetBounds(10, 10, k_Text.Width, k_Text.Height);
