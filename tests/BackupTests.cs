@@ -57,6 +57,15 @@ namespace SqlBuilder.Tests
                 Assert.Contains("<Server>localhost</Server>", xml);
                 Assert.Contains("<Date>" + DateTime.Today.ToString("dd.MM.yyyy") + "</Date>", xml);
 
+                // a file that can't be written aborts the backup, which then is not marked valid
+                File.Delete(proc);
+                Directory.CreateDirectory(proc);
+                Ui.Messages.Clear();
+                Ui.Answer(Backup(db));
+                Ui.Call(f, "OnToolbarBackup");
+                Assert.StartsWith("Error saving the file", Ui.Messages.Single());
+                Assert.False(File.Exists(Path.Combine(backup, "Backup.xml")));
+
                 // the databases come checked as last time; none checked is refused
                 Ui.Messages.Clear();
                 Ui.Answer((Action<Form>)(d =>

@@ -221,7 +221,11 @@ namespace SqlBuilder.Forms
 						// der Name des BackupFiles
 						s_FilePath = GetBackupFileName( s_TempDir + s_Name + ".sql" );
 						// speichert die Tabellen oder das DbObject
-						Functions.SaveStringToFile( this, s_FilePath, s_Source, Encoding.Unicode );
+						if ( !Functions.SaveStringToFile( this, s_FilePath, s_Source, Encoding.Unicode ) )
+						{
+							ShowAborted();
+							return;
+						}
 						// gleicht die BackupFile Create/Update Daten auf das Original ab
 						object o_FileDate = ht_Dates[ s_Name ];
 						// Objects without a recorded date keep the time the file was written.
