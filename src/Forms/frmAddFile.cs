@@ -196,10 +196,9 @@ namespace SqlBuilder.Forms
                     }
                 }
             }
-            // This check runs for every type, but only file entries show txtFileName; on the
-            // object path its text is whatever was last typed, so a separator left there blocks
-            // adding an object too.
-            if( txtFileName.Text.IndexOf("/") >= 0 || txtFileName.Text.IndexOf("\\") >= 0 ) { frmMsgBox.Err( this, "Enter ONLY a filename!" ); return; }
+            // Only file entries show txtFileName; text left there when another type is chosen is
+            // not checked.
+            if( txtFileName.Visible && (txtFileName.Text.IndexOf("/") >= 0 || txtFileName.Text.IndexOf("\\") >= 0) ) { frmMsgBox.Err( this, "Enter ONLY a filename!" ); return; }
             if( txtFileName.Visible ) { s_Obj= Functions.CutEndReverseAt( txtFileName.Text, ".sql" ); }
             // The item key is database, backslash, name, then the first four letters of the
             // lowercased type name as extension, e.g. database "Sales", procedure "GetAll" gives
