@@ -1265,7 +1265,10 @@ namespace SqlBuilder.Forms
 			{
 				s_Content = Functions.ReadFileIntoString(this, item.s_FullPath);
 				if (s_Content == null)
+				{
+					rtfBox.ReadOnly = false;
 					return;
+				}
 			}
 
 			if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
