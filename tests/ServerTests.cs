@@ -108,14 +108,22 @@ namespace SqlBuilder.Tests
                 }
                 Assert.Equal("Name:  0 Items", items);
 
-                Ui.Answer((Action<Form>)(d =>
+                // a file that can't be written is not listed
+                Directory.CreateDirectory(Path.Combine(frmMain.WorkDir, "Scripts", db, "locked.sql"));
+                foreach (string file in new[] { "locked.sql", "query.sql" })
                 {
-                    Ui.Get<RadioButton>(d, "radioFile").Checked = true;
-                    Ui.Get<TextBox>(d, "txtFileName").Text = "query.sql";
-                    Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
-                }));
-                Ui.Call(f, "OnToolbarAddFileList");
-                Assert.Equal("query.sql", Ui.Get<ListViewEx>(f, "listFiles").SelectedItem.s_FileName);
+                    Ui.Answer((Action<Form>)(d =>
+                    {
+                        Ui.Get<ComboBox>(d, "cmbDatabase").SelectedItem = db;
+                        Ui.Get<RadioButton>(d, "radioFile").Checked = true;
+                        Ui.Get<TextBox>(d, "txtFileName").Text = file;
+                        Ui.Call(d, "OnButtonAdd", null, EventArgs.Empty);
+                    }));
+                    Ui.Call(f, "OnToolbarAddFileList");
+                }
+                var list = Ui.Get<ListViewEx>(f, "listFiles");
+                Assert.Equal("query.sql", list.SelectedItem.s_FileName);
+                Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.Text == "locked.sql");
                 f.Dispose();
             });
         }
@@ -160,6 +168,17 @@ namespace SqlBuilder.Tests
                 AddFile(f, "master\\create.sql", "CREATE DATABASE " + newDb);
                 Key(f, Keys.Control | Keys.E);
                 Assert.Contains(newDb, new SQL(null, "localhost", null, "sa", "sa").ListAllDataBases());
+
+                // a file that can't be saved runs, but stays modified
+                string create = Path.Combine(frmMain.WorkDir, "Scripts", "master", "create.sql");
+                File.Delete(create);
+                Directory.CreateDirectory(create);
+                rtf.Text = "SELECT 5";
+                Ui.Messages.Clear();
+                Key(f, Keys.Control | Keys.E);
+                Assert.StartsWith("Error saving the file", Ui.Messages.Single());
+                Assert.Equal("5", Ui.Get<TextBox>(f, "txtComment").Text);
+                Assert.True(rtf.TextModified);
                 f.Dispose();
             });
         }

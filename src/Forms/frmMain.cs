@@ -1055,7 +1055,11 @@ namespace SqlBuilder.Forms
 				ms_CreateCode = s_CreateCode;
 				// For system objects the file holds only the comment; the trailing space keeps the
 				// file non-empty even with an empty comment.
-				Functions.SaveStringToFile(this, s_FullPath, s_Comment + " ", System.Text.Encoding.Unicode);
+				if (! Functions.SaveStringToFile(this, s_FullPath, s_Comment + " ", System.Text.Encoding.Unicode))
+				{
+					ms_CreateCode = null;
+					return;
+				}
 				item = listFiles.AddItem(s_FullPath, true);
 			}
 			listFiles.EnsureVisible(item.Index);
@@ -1686,6 +1690,7 @@ namespace SqlBuilder.Forms
 			{
 				this.lblStatus.Text = ""; 
 				int     			i_SeverLine = 1;
+				bool    			b_Saved = true;
 
 				string   			s_SelectedText = this.rtfBox.SelectedText;
 				Parser   			parser = new Parser();
@@ -1705,7 +1710,7 @@ namespace SqlBuilder.Forms
 				
 					// SQL and table files are written to disk before execution, so the file is saved
 					// even if the statement fails.
-					Functions.SaveStringToFile(this, item.s_FullPath, s_Command, System.Text.Encoding.Unicode);
+					b_Saved = Functions.SaveStringToFile(this, item.s_FullPath, s_Command, System.Text.Encoding.Unicode);
 				
 					if (s_SelectedText.Length > 0)
 					{
@@ -1749,8 +1754,8 @@ namespace SqlBuilder.Forms
 				else
 					lblStatus.SetTransientText(string.Format("The {0} was stored successfully.", item.e_Type.ToString().ToLower()));
 
-				// if execution was successfull, there is nothing to save!
-				if (s_SelectedText.Length == 0)
+				// if execution was successfull, there is nothing to save, unless the file could not be saved
+				if (s_SelectedText.Length == 0 && b_Saved)
 					this.rtfBox.TextModified = false;
 
 				DataTable		table = null;
