@@ -1640,11 +1640,11 @@ namespace SqlBuilder.Forms
 		/// </summary>
 		private void CleanupRegistry(bool b_Workstate, bool b_ToggleStack)
 		{
-			DateTime    	compileTime = DateTime.Today;
+			DateTime    	t_Today = DateTime.Today;
 			// Encodes today as a sortable integer yyyymmdd, e.g. 12 March 2024 gives 12 + 300 +
 			// 20240000 = 20240312; a stored value below it means the data was last written on an
 			// earlier day.
-			int         	i_Days = compileTime.Day + 100 * compileTime.Month + 10000 * compileTime.Year;
+			int         	i_Days = t_Today.Day + 100 * t_Today.Month + 10000 * t_Today.Year;
 
 			if (b_Workstate)
 			{
@@ -1679,7 +1679,7 @@ namespace SqlBuilder.Forms
 		/// <summary>
 		/// 
 		/// </summary>
-		private bool ExecuteSql(bool b_ClearServerChache)
+		private bool ExecuteSql(bool b_ClearServerCache)
 		{
 			ListViewEx.cItem	item = listFiles.SelectedItem;
 			if (! item.b_Valid || this.rtfBox.Text.Trim().Length == 0)
@@ -1689,7 +1689,7 @@ namespace SqlBuilder.Forms
 			try
 			{
 				this.lblStatus.Text = ""; 
-				int     			i_SeverLine = 1;
+				int     			i_ServerLine = 1;
 				bool    			b_Saved = true;
 
 				string   			s_SelectedText = this.rtfBox.SelectedText;
@@ -1701,7 +1701,7 @@ namespace SqlBuilder.Forms
 		
 				if (item.e_Type == ListViewEx.eType.SQL || item.e_Type == ListViewEx.eType.TABLE)
 				{
-					if (b_ClearServerChache)
+					if (b_ClearServerCache)
 					{
 						SQL			ado = new SQL(this, Server, item.s_DataBase, User, Password);
 						if (ado.ExecuteSQL("DBCC FREEPROCCACHE \n DBCC DROPCLEANBUFFERS", -1) == null)
@@ -1717,12 +1717,12 @@ namespace SqlBuilder.Forms
 						s_Command = s_SelectedText;
 						// The starting line of the selection is passed so server error line numbers
 						// refer to the editor's lines.
-						i_SeverLine = this.rtfBox.GetLineFromChar(this.rtfBox.SelectionStart);
+						i_ServerLine = this.rtfBox.GetLineFromChar(this.rtfBox.SelectionStart);
 					}
 				}
 				else
 				{
-					if (this.mb_ExecMsgOnce && (b_ClearServerChache || s_SelectedText.Length > 0))
+					if (this.mb_ExecMsgOnce && (b_ClearServerCache || s_SelectedText.Length > 0))
 					{
 						this.mb_ExecMsgOnce = false;
 						frmMsgBox.Info(this, "If you want to execute only the selected SQL code or if you want to measure execution time, please put the code into a file.\nProcedures, Views, Functions and Triggers can not be executed partially. They are always stored entirely.");
@@ -1745,7 +1745,7 @@ namespace SqlBuilder.Forms
 				}
 
 				SQL			adoExec = new SQL(this, Server, item.s_DataBase, User, Password);
-				DataSet		ds = adoExec.ExecuteSQL(s_Command, i_SeverLine);
+				DataSet		ds = adoExec.ExecuteSQL(s_Command, i_ServerLine);
 				if (ds == null)
 					return false;
 			   
