@@ -56,8 +56,8 @@ namespace SqlBuilder.Forms
 		{
 			// liest alle User-DataBases vom Server im frmMain
 			SQL i_Sql = new SQL( this, frmMain.Server, "master", frmMain.User, frmMain.Password );
-			string[] searchFor = i_Sql.ListAllDataBases();
-			if ( searchFor == null )
+			string[] s_DataBases = i_Sql.ListAllDataBases();
+			if ( s_DataBases == null )
 			{
 				Close();
 				return;
@@ -65,7 +65,7 @@ namespace SqlBuilder.Forms
 			btnStart.Enabled = true;
 			// die in der Registry gemerkten DataBases werden standardmaessig gesichert
 			string s_Backup = "|" + Functions.RegistryRead( Functions.eReg.WorkDir, "BackupBases", "GPPROD" ) + "|";
-			foreach ( string s_DataBase in searchFor )
+			foreach ( string s_DataBase in s_DataBases )
 			{
 				bool b_Checked = s_Backup.IndexOf( "|" + s_DataBase + "|" ) >= 0;
 				ListBoxDataBases.Items.Add( s_DataBase, b_Checked );
@@ -182,8 +182,8 @@ namespace SqlBuilder.Forms
 
 					// im Backup Directory wird ein Verzeichnis erstellt
 					// Directory\DataBase\SysObject\
-					string s_TempDir = ms_BackupDir + s_DataBase + "\\" + s_SysObject + "\\";
-					if ( !Functions.CreateFolderTree( this, s_TempDir ) )
+					string s_SysObjectDir = ms_BackupDir + s_DataBase + "\\" + s_SysObject + "\\";
+					if ( !Functions.CreateFolderTree( this, s_SysObjectDir ) )
 					{
 						ShowAborted();
 						return;
@@ -219,7 +219,7 @@ namespace SqlBuilder.Forms
 						Application.DoEvents();
 
 						// der Name des BackupFiles
-						s_FilePath = GetBackupFileName( s_TempDir + s_Name + ".sql" );
+						s_FilePath = GetBackupFileName( s_SysObjectDir + s_Name + ".sql" );
 						// speichert die Tabellen oder das DbObject
 						if ( !Functions.SaveStringToFile( this, s_FilePath, s_Source, Encoding.Unicode ) )
 						{

@@ -126,19 +126,19 @@ namespace SqlBuilder.Forms
 				Application.DoEvents();
 
 				// Container im CompoundSource vorbereiten
-				const int i_W = 120;
+				const int i_BannerWidth = 120;
 				i_CompoundScript.Append( "\r\n\r\n--" );
-				i_CompoundScript.Append( '*', i_W );
+				i_CompoundScript.Append( '*', i_BannerWidth );
 				i_CompoundScript.Append( "\r\n--\r\n--" );
 				// Centres type and name in the 120-character banner: type "VIEW" and a
 				// 16-character name give (120-16-4)/2 = 50 spaces; Max keeps long names from going
 				// negative.
-				i_CompoundScript.Append( ' ', Math.Max( 0, ( i_W - i_Item.s_DisplayName.Length - i_Item.s_DisplayType.Length ) / 2 ) );
+				i_CompoundScript.Append( ' ', Math.Max( 0, ( i_BannerWidth - i_Item.s_DisplayName.Length - i_Item.s_DisplayType.Length ) / 2 ) );
 				i_CompoundScript.Append( i_Item.s_DisplayType );
 				i_CompoundScript.Append( "  " );
 				i_CompoundScript.Append( i_Item.s_DisplayName );
 				i_CompoundScript.Append( "\r\n--\r\n--" );
-				i_CompoundScript.Append( '*', i_W );
+				i_CompoundScript.Append( '*', i_BannerWidth );
 				i_CompoundScript.Append( "\r\n\r\n" );
 
 				// DataBase in den CompoundScript setzen

@@ -204,14 +204,14 @@ namespace SqlBuilder.Forms
         /// </summary>
         private void OnButtonCompare()
         {
-            string s = "\nTo compare two query results you must execute two SQL commands at once " +
+            string s_Hint = "\nTo compare two query results you must execute two SQL commands at once " +
                        "which return two identical tables. Then you can compare the contents " +
                        "of the tables to check if both queries return the same data.";
 
             // Comparison is defined only between exactly two result tables.
             if (mi_DataSet.Tables.Count != 2)
             {
-                frmMsgBox.Err(this, String.Format("The query result contains {0} tables.", mi_DataSet.Tables.Count)+s);
+                frmMsgBox.Err(this, String.Format("The query result contains {0} tables.", mi_DataSet.Tables.Count)+s_Hint);
                 comboTables.Focus();
                 return;
             }
@@ -229,7 +229,7 @@ namespace SqlBuilder.Forms
 
             if (commoncols.Count == 0)
             {
-                frmMsgBox.Err(this, "The two tables don't have even one column in common." + s);
+                frmMsgBox.Err(this, "The two tables don't have even one column in common." + s_Hint);
                 comboTables.Focus();
                 return;
             }
@@ -239,7 +239,7 @@ namespace SqlBuilder.Forms
                 // could turn into the same string in the hash.
                 if (c1[name].DataType != c2[name].DataType)
                 {
-                    frmMsgBox.Err(this, "The two tables don't have an identical datatype in column '" + name + "'." + s);
+                    frmMsgBox.Err(this, "The two tables don't have an identical datatype in column '" + name + "'." + s_Hint);
                     comboTables.Focus();
                     return;
                 }
