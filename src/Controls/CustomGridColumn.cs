@@ -144,10 +144,10 @@ namespace SqlBuilder.Controls
         int x = k_Bounds.X + ((Width - 16) / 2);
 
         // set the checkmark
-        ButtonState e = (bool)(o_SqlValue) ? ButtonState.Checked : ButtonState.Normal;
+        ButtonState e_State = (bool)(o_SqlValue) ? ButtonState.Checked : ButtonState.Normal;
 
         // draw ours
-        ControlPaint.DrawCheckBox(i_Graph, x, k_Bounds.Y, 16, 16, e);
+        ControlPaint.DrawCheckBox(i_Graph, x, k_Bounds.Y, 16, 16, e_State);
         // Only non-null bools get a checkbox; a NULL bool falls through and is drawn as text.
         return;
       }
@@ -401,10 +401,10 @@ namespace SqlBuilder.Controls
           {
             // Keys that map to a character return false so the text box receives them; the rest go
             // through the base handling.
-            int ks32_VK = Functions.MapVirtualKey(k_Msg.WParam.ToInt32(), MAPVK_VK_TO_CHAR);
+            int s32_Char = Functions.MapVirtualKey(k_Msg.WParam.ToInt32(), MAPVK_VK_TO_CHAR);
 
             // if not translated
-            if (ks32_VK != 0)
+            if (s32_Char != 0)
             {
               // let call propagate
               return (false);
