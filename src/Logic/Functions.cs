@@ -101,8 +101,7 @@ namespace SqlBuilder
 
 		public static string[] GetWorkDirectories()
 		{
-			object o_Dirs = RegistryRead(eReg.Main, "WorkDirectories", new string[0]);
-			return (string[]) o_Dirs;
+			return (string[]) RegistryRead(eReg.Main, "WorkDirectories", new string[0]);
 		}
 
 		public static void AddRemoveWorkDir(bool b_Add, string s_Dir)
